@@ -1,0 +1,19 @@
+using System.Collections.Generic;
+using System.ComponentModel.Composition;
+
+namespace AUVModuleDomain
+{
+    /// <summary>
+    /// InheritedExport makes every implementing class an MEF export under this contract, with no
+    /// attribute of its own.
+    /// </summary>
+    [InheritedExport]
+    public interface IAUVComponent : IAUVBase
+    {
+        void Initilize(IDictionary<string, string> config);
+        string Status();
+        void Kill();
+        IDictionary<string, string> ErrorReport();
+        void InitilizeLogger(IAUVLogger logger);
+    }
+}
