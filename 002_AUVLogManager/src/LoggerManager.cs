@@ -268,9 +268,8 @@ namespace AUVLogManager
         /// <param name="logPath"></param>
         public void Initilize(string logPath)
         {
-            // The name is logPath, a backslash, the timestamp and .xml; a logPath ending in a
-            // separator gives a doubled one.
-            filePath = logPath + "\\" + DateTime.Now.ToString("yyyy-MM-dd-hh-mm-ss") + ".xml";
+            // The file is named by the timestamp, inside the logPath folder.
+            filePath = Path.Combine(logPath, DateTime.Now.ToString("yyyy-MM-dd-hh-mm-ss") + ".xml");
 
             // The writer must exist before the thread starts, because the worker writes through
             // it.
