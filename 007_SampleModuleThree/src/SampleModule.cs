@@ -103,6 +103,11 @@ namespace SampleModuleThree
             Random rX = new Random(23);
             Random rY = new Random(7);
             Random rZ = new Random(2011);
+            // Sets the values once before the loop, so requests answered before the first pass
+            // do not get the default 0.
+            lock (lock_X) X = rX.Next(0, 200);
+            lock (lock_Y) Y = rY.Next(50, 250);
+            lock (lock_Z) Z = rZ.Next(75, 175);
 
             //do work, multiplying the numbers recieved by some random number
             while (true)
