@@ -225,15 +225,12 @@ namespace AUVModuleManager
         ///</summary>
         private void ErrorHandle(LogMessage task)
         {
-            // Throws KeyNotFoundException if TargetModule is not a registered module name, or if
-            // Initilize has not built ModulesID; this would end the worker thread.
-            IAUVComponent module = ModulesID[task.TargetModule];
-
             string status;
             bool forceRemove = false;
             try
             {
-               status = module.Status();
+               // A TargetModule that is not a registered module name fails the check here too.
+               status = ModulesID[task.TargetModule].Status();
              }
             catch(Exception )
             {

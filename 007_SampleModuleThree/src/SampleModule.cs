@@ -69,7 +69,7 @@ namespace SampleModuleThree
         {
             // The logger is only set by InitilizeLogger, which must come before Start because
             // RequestControl logs when a module is missing.
-            if (target.Length > 0)
+            if (target.Length == 0)
                 logger.LogData(Name(), DateTime.Now, message);
             else
                 logger.LogError(Name(), DateTime.Now, target, message);
