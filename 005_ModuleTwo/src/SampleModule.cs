@@ -18,6 +18,8 @@ namespace ModuleTwo
         /// </summary>
         private Thread workThread;
         private Thread outputThread;
+        //set by Stop and Dispose, ends the work loop
+        private volatile bool stopped;
 
         /// <summary>
         /// these are sample items to output
@@ -82,7 +84,7 @@ namespace ModuleTwo
             lock (lock_Y) Y = rY.Next(50, 250);
             lock (lock_Z) Z = rZ.Next(75, 175);
 
-            while (true)
+            while (!stopped)
             {
                 Thread.Sleep(222);
 
@@ -222,10 +224,14 @@ namespace ModuleTwo
         }
 
         /// <summary>
-        /// This method waits for the algorithm threads to finish
+        /// This method stops the algorithm threads and waits for them to finish
         /// </summary>
         public void Stop()
         {
+            stopped = true;
+            lock (outputLocker)
+                outputRequests.Enqueue(null);
+            wait_output.Set();
             outputThread.Join();
             workThread.Join();
         }
@@ -292,11 +298,12 @@ namespace ModuleTwo
             {
                 if (workThread.ThreadState != ThreadState.Stopped)
                 {
+                    stopped = true;
+                    lock (outputLocker)
+                        outputRequests.Enqueue(null);
+                    wait_output.Set();
                     outputThread.Join();
                     workThread.Join();
-
-                    workThread.Resume();
-                    workThread.Abort();
                 }
             }
         }

@@ -13,6 +13,8 @@ namespace SampleModuleOne
 
         //Thread and Control
         private Thread requestControlThread, workThread, outputThread;
+        //set by Stop and Dispose, ends the request loop
+        private volatile bool stopped;
 
         //Inputs of Module
 
@@ -93,7 +95,7 @@ namespace SampleModuleOne
 
         private void RequestControl()
         {
-            while (true)
+            while (!stopped)
             {
                 // Polls about three times a second; nothing is requested until a ModuleThree
                 // publisher has been supplied.
@@ -383,6 +385,10 @@ namespace SampleModuleOne
             wh_inY.Set();
             wh_inZ.Set();
             
+            stopped = true;
+            lock (outputLocker)
+                outputRequests.Enqueue(null);
+            wait_output.Set();
             outputThread.Join();
             requestControlThread.Join();
             workThread.Join();
@@ -463,6 +469,10 @@ namespace SampleModuleOne
                     wh_inY.Set();
                     wh_inZ.Set();
                     
+                    stopped = true;
+                    lock (outputLocker)
+                        outputRequests.Enqueue(null);
+                    wait_output.Set();
                     outputThread.Join();
                     requestControlThread.Join();
                     workThread.Join();

@@ -16,6 +16,8 @@ namespace SampleModuleThree
         Thread requestControlThread;
         Thread workThread;
         Thread outputThread;
+        //set by Stop and Dispose, ends the request loop
+        volatile bool stopped;
 
         //internal work queue
         object lock_inOne;
@@ -78,7 +80,7 @@ namespace SampleModuleThree
         //thread requests data from modules one and two
         void RequestControl()
         {
-            while (true)
+            while (!stopped)
             {
                 //request every 333 ms, makes it slower and makes need for locks lower
                 Thread.Sleep(333);
@@ -360,6 +362,10 @@ namespace SampleModuleThree
             lock (lock_inTwo) { inTwo.Enqueue(new WorkItem { X = -100, Y = -100, Z = -100 }); }
             wh_inOne.Set();
             wh_inTwo.Set();
+            stopped = true;
+            lock (outputLocker)
+                outputRequests.Enqueue(null);
+            wait_output.Set();
             this.outputThread.Join();
             this.requestControlThread.Join();
             this.workThread.Join();
@@ -397,6 +403,10 @@ namespace SampleModuleThree
                     lock (lock_inTwo) { inTwo.Enqueue(new WorkItem { X = -100, Y = -100, Z = -100 }); }
                     wh_inOne.Set();
                     wh_inTwo.Set();
+                    stopped = true;
+                    lock (outputLocker)
+                        outputRequests.Enqueue(null);
+                    wait_output.Set();
                     this.outputThread.Join();
                     this.requestControlThread.Join();
                     this.workThread.Join();
