@@ -8,6 +8,7 @@ namespace AUVControlManager
     public class ControlManager : AUVCoreControlManager,IAUVControlManager 
     {
         //外部属性
+        [ImportMany]
         private List<IAUVModule> Modules;
 
         //外部依赖属性
@@ -49,6 +50,13 @@ namespace AUVControlManager
         {
             foreach (IAUVModule module in Modules)
                 module.Stop();
+        }
+
+        public void StopModule(string moduleName)
+        {
+            foreach (IAUVModule module in Modules)
+                if (module.Name() == moduleName)
+                    module.Stop();
         }
 
         #endregion

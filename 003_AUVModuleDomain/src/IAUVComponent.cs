@@ -10,10 +10,11 @@ namespace AUVModuleDomain
     [InheritedExport]
     public interface IAUVComponent : IAUVBase
     {
-        void Initilize(IDictionary<string, string> config);
+        void Initilize(string config);
         string Status();
         void Kill();
-        IDictionary<string, string> ErrorReport();
+        IList<string> GetSubscriptionList();
+        void InitilizeSubscriprions(IDictionary<string, IAUVPublisher> publishers);
         void InitilizeLogger(IAUVLogger logger);
     }
 }

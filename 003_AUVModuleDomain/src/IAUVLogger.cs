@@ -13,6 +13,7 @@ namespace AUVModuleDomain
         void LogData(string componentID, DateTime timeStamp, string messageBody);
         void LogError(string componentID, DateTime timeStamp, string errorcomponentID, String errorDescription);
         void LogNotResponding(string componentID, DateTime timeStamp, string errorcomponentID, String errorDescription);
+        void LogStatus(string componentID, DateTime timeStamp, string messageBody);
     }
 
     /// <summary>
@@ -23,5 +24,6 @@ namespace AUVModuleDomain
         Action = 0,
         Status = 1,
         Error = -1,
+        Information = 2,
     }
 }

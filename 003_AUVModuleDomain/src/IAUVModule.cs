@@ -6,7 +6,7 @@ namespace AUVModuleDomain
     /// Exported implicitly; Start, Stop and Pause form each module's run control.
     /// </summary>
     [InheritedExport]
-    public interface IAUVModule : IAUVBase
+    public interface IAUVModule : IAUVComponent
     {
         void Start();
         void Stop();

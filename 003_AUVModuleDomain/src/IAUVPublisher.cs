@@ -15,6 +15,7 @@ namespace AUVModuleDomain
         void AddSubscriber(string ID, IAUVSubscriber subscriber);
         void RemoveSubscriber(string ID);
         IDictionary<string, string> GetData();
+        void RequestData(string request, IAUVSubscriber subscriber);
         
     }
 }

@@ -43,6 +43,7 @@ namespace AUVModuleManager
         private IAUVLogger logger;
 
 
+        [ImportMany]
         private List<IAUVComponent> Modules;//all components that are part of Console
         private IDictionary<string, IAUVComponent> ModulesID;//all components that are part of Console
         private string configurationPath;
@@ -116,7 +117,7 @@ namespace AUVModuleManager
             configurationPath = config;
             InitilizeModules();
             // ModulesID and subscriptions exist only if the container supplied Modules.
-            if (Modules != null)
+            if (Modules != null && Modules.Count > 0)
                 ManageSubscriptions();
             else
                 LogData("!!!! No modules to manage !!!");

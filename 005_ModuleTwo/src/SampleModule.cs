@@ -11,7 +11,7 @@ namespace ModuleTwo
     /// This module implements a the IAUVPublisher interface so other
     /// modules can be subscribed to it
     /// </summary>
-    public class SampleModule : IAUVComponent
+    public class SampleModule : IAUVModule, IAUVPublisher, IDisposable
     {
         /// <summary>
         /// The thread is runs in constantly to 'do work'

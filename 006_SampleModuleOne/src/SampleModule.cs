@@ -7,7 +7,7 @@ using System.Threading;
 
 namespace SampleModuleOne
 {
-    public class SampleModule : IAUVModule
+    public class SampleModule : IAUVModule, IAUVSubscriber, IAUVPublisher, IDisposable
     {
         #region Private Members
 

@@ -11,7 +11,7 @@ namespace SampleModuleThree
     /// Pulls X, Y and Z from ModuleOne and ModuleTwo, pairs their replies on a worker thread, and
     /// serves the latest combined values to anyone who calls RequestData.
     /// </summary>
-    public class SampleModule : IAUVModule, IAUVSubscriber, IAUVPublisher
+    public class SampleModule : IAUVModule, IAUVSubscriber, IAUVPublisher, IDisposable
     {
         Thread requestControlThread;
         Thread workThread;
