@@ -116,7 +116,7 @@ namespace AUVModuleManager
         {
             configurationPath = config;
             InitilizeModules();
-            // ModulesID and subscriptions exist only if the container supplied Modules.
+            // Subscriptions are managed only if the container supplied at least one module.
             if (Modules != null && Modules.Count > 0)
                 ManageSubscriptions();
             else
