@@ -8,6 +8,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Xml.Linq;
 using AUVCoreDomain;
+using AUVLogManager;
 using AUVModuleDomain;
 using Xunit;
 
@@ -43,6 +44,25 @@ namespace AUVTests
             // Each value changes only when the module has computed from the readings it pulled.
             Assert.NotEqual(firstThree.Data, three.Data);
             Assert.NotEqual(firstOne.Data, one.Data);
+
+            // A reply from one module waits on ModuleThree's queue until the other module replies.
+            LoggerManager logger = Run.StandaloneLogger();
+            SampleModuleThree.SampleModule alone = new SampleModuleThree.SampleModule();
+            alone.InitilizeLogger(logger);
+            alone.Initilize("");
+            alone.Start();
+            foreach (string[] reading in new[] { new[] { "ModuleTwo", "10" }, new[] { "ModuleTwo", "10" },
+                new[] { "ModuleOne", "3" }, new[] { "ModuleTwo", "1000" }, new[] { "ModuleOne", "3" } })
+            {
+                Thread.Sleep(100);
+                alone.UpdateData(reading[0], new Dictionary<string, string> { { "X", reading[1] } });
+            }
+            Thread.Sleep(100);
+            string x = Reply.From(alone).Data["X"];
+            Run.Within(alone.Stop);
+            logger.Dispose();
+            // X is 3 * (100 to 199) * 10 / 1000 when the second reading of ModuleTwo is kept.
+            Assert.InRange(double.Parse(x), 3, 6);
         }
 
         [Fact]
@@ -68,6 +88,13 @@ namespace AUVTests
             run.Logger.Dispose();
 
             Assert.Null(Reply.From(run.Module("ModuleOne"), 500));
+
+            foreach (IAUVModule never in new IAUVModule[] { new ModuleTwo.SampleModule(),
+                new SampleModuleOne.SampleModule(), new SampleModuleThree.SampleModule() })
+            {
+                never.Initilize("");
+                ((IDisposable)never).Dispose();
+            }
         }
 
         [Fact]
@@ -96,6 +123,11 @@ namespace AUVTests
                 .Select(m => Text(m, "LogMessageType") + ": " + Text(m, "Message")).ToArray();
             Assert.Equal(new[] { "Information: data", "Status: status", "Error: NOT RESPONDING: late", "Error: ERROR: fault" }, written);
             Assert.Contains(log, m => Text(m, "Message") == "ERROR: status checkTO: Nobody");
+
+            // A logger made without MEF has no module manager to report errors to, and goes on.
+            LoggerManager alone = Run.StandaloneLogger();
+            ((IAUVLogger)alone).LogError("Test", DateTime.Now, "ModuleTwo", "fault");
+            alone.Dispose();
         }
 
         static string Text(XElement message, string name)
@@ -163,6 +195,16 @@ namespace AUVTests
         {
             Within(Dispose);
             return XDocument.Load(Directory.GetFiles(logFolder).Single()).Root.Elements("LogMessage").ToList();
+        }
+
+        /// <summary>
+        /// A logger made without MEF, as its doc allows, writing in a new temporary folder.
+        /// </summary>
+        public static LoggerManager StandaloneLogger()
+        {
+            LoggerManager logger = new LoggerManager();
+            logger.Initilize(Directory.CreateTempSubdirectory().FullName);
+            return logger;
         }
 
         public static void Within(Action action)

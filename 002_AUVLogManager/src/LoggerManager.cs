@@ -243,8 +243,8 @@ namespace AUVLogManager
                 return;
             
             // Both LogError and LogNotResponding use the Error type, so both are forwarded to the
-            // module manager.
-            if(message.LogMessageType == LogMessageType.Error)
+            // module manager, when composition supplied one.
+            if(message.LogMessageType == LogMessageType.Error && moduleManager != null)
                 moduleManager.ReportModule(message);
         
         }

@@ -296,7 +296,7 @@ namespace ModuleTwo
         {
             if (disposing)
             {
-                if (workThread.ThreadState != ThreadState.Stopped)
+                if ((workThread.ThreadState & (ThreadState.Stopped | ThreadState.Unstarted)) == 0)
                 {
                     stopped = true;
                     lock (outputLocker)

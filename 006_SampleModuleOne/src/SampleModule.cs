@@ -135,8 +135,8 @@ namespace SampleModuleOne
             
             while (true)
             {
-                // -1 marks "no value taken from this queue on this pass"; the loop only computes
-                // when all three were filled with non-negative values.
+                // -1 marks "no value in this queue on this pass"; the values are only taken off
+                // their queues and computed when all three were filled with non-negative values.
                 double outX = -1;
                 double outY = -1;
                 double outZ = -1;
@@ -145,7 +145,7 @@ namespace SampleModuleOne
                 {
                     if (inX.Count > 0 && outX < 0)
                     {
-                        outX = inX.Dequeue();
+                        outX = inX.Peek();
                     }
                 }
 
@@ -153,7 +153,7 @@ namespace SampleModuleOne
                 {
                     if (inY.Count > 0 && outY < 0)
                     {
-                        outY = inY.Dequeue();
+                        outY = inY.Peek();
                     }
                 }
 
@@ -161,7 +161,7 @@ namespace SampleModuleOne
                 {
                     if (inZ.Count > 0 && outZ < 0)
                     {
-                        outZ = inZ.Dequeue();
+                        outZ = inZ.Peek();
                     }
                 }
 
@@ -172,7 +172,9 @@ namespace SampleModuleOne
 
                 if (outX >= 0 && outY >= 0 && outZ >= 0)
                 {
-                    
+                    lock (lock_inX) inX.Dequeue();
+                    lock (lock_inY) inY.Dequeue();
+                    lock (lock_inZ) inZ.Dequeue();
                     lock(lock_X)
                     {
                         // Each output scales a random factor by the input over 1000, e.g. 0.5 *
@@ -447,8 +449,9 @@ namespace SampleModuleOne
             // Only the explicit Dispose path stops threads; the finalizer path does nothing.
             if (disposing)
             {
-                // Skips the shutdown once the worker has already ended, for example after Stop.
-                if (workThread.ThreadState != System.Threading.ThreadState.Stopped)
+                // Skips the shutdown before Start and once the worker has already ended, for example
+                // after Stop.
+                if ((workThread.ThreadState & (System.Threading.ThreadState.Stopped | System.Threading.ThreadState.Unstarted)) == 0)
                 {
                     lock(lock_inX)
                     {

@@ -121,7 +121,7 @@ namespace SampleModuleThree
                 {
                     if (inOne.Count > 0)
                     {
-                        wout = inOne.Dequeue();
+                        wout = inOne.Peek();
                     }
                 }
 
@@ -129,14 +129,17 @@ namespace SampleModuleThree
                 {
                     if (inTwo.Count > 0)
                     {
-                        win = inTwo.Dequeue();
+                        win = inTwo.Peek();
                     }
                 }
 
-                // The stop marker (-100 in X) is only seen when both queues give up an item in the
-                // same pass, which is why Stop and Dispose enqueue it on both sides.
+                // Replies are only taken off the queues in pairs, so the stop marker (-100 in X) is
+                // only seen when both queues hold an item, which is why Stop and Dispose enqueue it
+                // on both sides.
                 if (wout != null && win != null)
                 {
+                    lock (lock_inOne) inOne.Dequeue();
+                    lock (lock_inTwo) inTwo.Dequeue();
                     if (wout.X == -100 || win.X == -100)
                         return;
                 }
@@ -151,11 +154,11 @@ namespace SampleModuleThree
                     }
                     lock (lock_Y)
                     {
-                        Y = wout.Y * rX.Next(100, 200) * (win.Y / 1000.0);
+                        Y = wout.Y * rY.Next(100, 200) * (win.Y / 1000.0);
                     }
                     lock (lock_Z)
                     {
-                        Z = wout.Z * rX.Next(100, 200) * (win.Z / 1000.0);
+                        Z = wout.Z * rZ.Next(100, 200) * (win.Z / 1000.0);
                     }
                 }
                 else
@@ -396,7 +399,7 @@ namespace SampleModuleThree
             {
                 // The shutdown is only run while the work thread is still alive. On the finalizer
                 // path nothing is done, since other managed objects may already be finalized.
-                if (workThread.ThreadState != System.Threading.ThreadState.Stopped)
+                if ((workThread.ThreadState & (System.Threading.ThreadState.Stopped | System.Threading.ThreadState.Unstarted)) == 0)
                 {
 
                     lock (lock_inOne) { inOne.Enqueue(new WorkItem { X = -100, Y = -100, Z = -100 }); }
