@@ -226,17 +226,14 @@ namespace AUVModuleManager
         ///</summary>
         private void ErrorHandle(LogMessage task)
         {
-            string status;
-            bool forceRemove = false;
             try
             {
                // A TargetModule that is not a registered module name fails the check here too.
-               status = ModulesID[task.TargetModule].Status();
+               ModulesID[task.TargetModule].Status();
              }
             catch(Exception )
             {
                 LogData(task.TargetModule,"ERROR: status check");
-                forceRemove = true;
             }
 
             LogData("ContolManager", "STOP module (" + task.TargetModule + ") request");
