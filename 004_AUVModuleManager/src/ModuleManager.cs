@@ -28,11 +28,11 @@ namespace AUVModuleManager
     {
        
         [Import]
-        private IAUVControlManager aUVManager;
+        private IAUVControlManager controlManager;
 
         /// <summary>
         /// The worker thread starts here, before the [Import] fields are set. Reports queued before
-        /// composition ends would reach handlers that use logger and aUVManager.
+        /// composition ends would reach handlers that use logger and controlManager.
         /// </summary>
         public ModuleManager()
         {
@@ -237,7 +237,7 @@ namespace AUVModuleManager
             }
 
             LogData("ContolManager", "STOP module (" + task.TargetModule + ") request");
-                aUVManager.StopModule(task.TargetModule);
+                controlManager.StopModule(task.TargetModule);
             
         }
 
